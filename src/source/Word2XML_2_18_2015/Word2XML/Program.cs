@@ -1082,7 +1082,7 @@ namespace Word2XML
                             FindAndReplaceTag Ftag = new FindAndReplaceTag();
                             xeStr = xeStr.Replace("&", "&amp;");
 
-                            string reStr = Ftag.StructureNLM(xE.ToString(), xeStr, "", "", true, "");
+                            string reStr = Ftag.StructureNLM(GetInnerXML(xE.Element("citation")), xeStr, "", "", true, "");
                             XElement xei = XElement.Parse(reStr);
                             xE.ReplaceWith(xei);
                         }
@@ -1107,7 +1107,7 @@ namespace Word2XML
                                 xeStr = "<ref><citation>" + xeStr;
                             FindAndReplaceTag Ftag = new FindAndReplaceTag();
 
-                            string reStr = Ftag.StructureNLM(xE.ToString(), xeStr, "", "", true, "");
+                            string reStr = Ftag.StructureNLM(GetInnerXML(xE.Element("citation")), xeStr, "", "", true, "");
                             XElement xei = XElement.Parse(reStr);
                             xE.ReplaceWith(xei);
                         }
@@ -1130,7 +1130,7 @@ namespace Word2XML
                                 xeStr = "<ref><citation>" + xeStr;
                             FindAndReplaceTag Ftag = new FindAndReplaceTag();
 
-                            string reStr = Ftag.StructureNLM(xE.ToString(), xeStr, "", "", true, "");
+                            string reStr = Ftag.StructureNLM(GetInnerXML(xE.Element("citation")), xeStr, "", "", true, "");
                             XElement xei = XElement.Parse(reStr);
                             xE.ReplaceWith(xei);
                         }
@@ -1418,7 +1418,7 @@ namespace Word2XML
                         }
 
 
-                        outputStr = outputStr.Replace("&rsquo;s", "&apos;");
+                        outputStr = outputStr.Replace("&rsquo;s", "&apos;s");
                         outputStr = outputStr.Replace("&filig;", "fi");
                         outputStr = outputStr.Replace("&fllig;", "fl");
 
