@@ -984,7 +984,7 @@ namespace Word2XML
                         headingTitle = Regex.Replace(headingTitle, @"<label>([^><]+)</label>","");
                         if (!string.IsNullOrWhiteSpace(headingTitle) && Regex.IsMatch(headingTitle, "^(references?)$", RegexOptions.IgnoreCase))
                         {
-                            foreach (XElement xE2 in xDoc.Descendants("blockFixed").Reverse())
+                            foreach (XElement xE2 in xE.Descendants("blockFixed").Reverse())
                             {
                                 xE2.ReplaceWith(xE2.Nodes());
                             }
