@@ -28,6 +28,8 @@ namespace Word2XML.Tests
                 Para("Title", "A Study of Things"),
                 Para("Heading1", "Introduction"),
                 new Paragraph(Run("Bold", new Bold()), Run(" and "), Run("italic", new Italic()), Run(" words; Caf\u00e9 \u2013 \u201cquoted\u201d \ufb01rst; Smith\u2019s method.")),
+                new Paragraph(Run("Tagged "), Run("An article", new RunStyle { Val = "articleTitle" }), Run(", "), Run("A book", new RunStyle { Val = "bookTitle" }),
+                    Run(" and "), Run("Another", new RunStyle { Val = "otherTitle" }), Run(".")),
                 Para(null, "As Smith and Jones (2010) showed, and Brown et al. (2012) agreed, a well- known result (see Figure 1 and Table 1)."),
                 new Paragraph(Run("both", new Bold(), new Italic()), Run("x"), Run("2", new VerticalTextAlignment { Val = VerticalPositionValues.Superscript }),
                     Run("H"), Run("2", new VerticalTextAlignment { Val = VerticalPositionValues.Subscript }), Run("O "), Run("Small", new SmallCaps()),

@@ -37,6 +37,7 @@ namespace Word2XML.Tests
             Assert.Matches(@"<blockFixed type=""quotation""[^>]*>\s*<p>A long quotation", xml);
             Assert.Matches(@"<table[^>]*>\s*<tgroup>\s*<colspec colnum=""1"" align=""left""/>\s*<colspec colnum=""2"" align=""left""/>\s*<row>\s*<entry[^>]*><p>Name</p></entry>", xml);
             Assert.Contains("<b><i>both</i></b>x<sup>2</sup>H<sub>2</sub>O <sc>SMALL</sc> CAPS <span type=\"computerUserInput\">code()</span>", xml);
+            Assert.Contains("Tagged <articleTitle>An article</articleTitle>, <bookTitle>A book</bookTitle> and <otherTitle>Another</otherTitle>.", xml);
             Assert.Contains("<line><![CDATA[int x = 1;]]></line>", xml);
             Assert.Matches(@"<figure xml:id=""paper-fig-0001"">\s*<label>1.</label>\s*<title type=""figureName"">Figure</title>[\s\S]*<caption>Overview of things</caption>", xml);
             Assert.Contains("<tabular xml:id=\"paper-tbl-0001\">", xml);

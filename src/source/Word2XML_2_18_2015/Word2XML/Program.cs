@@ -26,7 +26,7 @@ namespace Word2XML
         public XDocument xDoc = new XDocument();
         public XmlDocument xmlDoc = new XmlDocument();
         public XmlNamespaceManager nsm = new XmlNamespaceManager(new NameTable());
-        public List<string> StylesForMapping = new List<string>() { "text", "math", "accessionId", "articleTitle", "author", "b", "blank", "bookSeriesTitle", "bookTitle ", "chapterTitle", "dataRepository", "dataTitle", "defendant", "edition", "editor", "eLocator", "email", "fc", "fi", "fr", "groupName", "i", "infoAsset", "inlineGraphic", "issue", "journalTitle", "link", "note", "otherTitle ", "pageFirst", "pageLast", "plaintiff", "publisherLoc", "publisherName", "pubYear", "record", "sc", "span ", "statuteTitle", "sub", "sup", "term", "termDefinition", "termGroup", "url", "vol", "question", "answer" };
+        public List<string> StylesForMapping = new List<string>() { "text", "math", "accessionId", "articleTitle", "author", "b", "blank", "bookSeriesTitle", "bookTitle", "chapterTitle", "dataRepository", "dataTitle", "defendant", "edition", "editor", "eLocator", "email", "fc", "fi", "fr", "groupName", "i", "infoAsset", "inlineGraphic", "issue", "journalTitle", "link", "note", "otherTitle", "pageFirst", "pageLast", "plaintiff", "publisherLoc", "publisherName", "pubYear", "record", "sc", "span ", "statuteTitle", "sub", "sup", "term", "termDefinition", "termGroup", "url", "vol", "question", "answer" };
 
         public static string cid = string.Empty;
 
