@@ -14,6 +14,8 @@ namespace Word2XML.Tests
             Assert.Contains("<mixed-citation publication-type=\"other\">", result);
             Assert.Contains("<name><surname>Smith</surname>, <given-names>J.</given-names></name> (<year>2010</year>). <articleTitle>A title</articleTitle>. <journalTitle>Journal of Things</journalTitle>, <vol>5</vol>, <pageFirst>10</pageFirst>-<pageLast>20</pageLast>.",
                 result.Replace("\n", "").Replace("  ", ""));
+            Assert.Contains("<vol>5</vol>, <issue>5</issue>.</mixed-citation>", new FindAndReplaceTag().StructureNLM("5, 5.",
+                "<ref><citation><vol>5</vol>, <issue>5</issue>, <pageFirst>5</pageFirst>.</citation></ref>", "r1", "", true, "").Replace("\n", ""));
         }
 
         [Fact]

@@ -82,6 +82,7 @@ namespace Word2XML
                     {
                         doc = XDocument.Parse(String.Format("<{0}>{1}</{0}>", "ref", xml), LoadOptions.PreserveWhitespace);
                     }
+                    else throw;
                 }
             }
             //end
@@ -150,7 +151,7 @@ namespace Word2XML
                 else if (r.Descendants().Where(a => Regex.IsMatch(a.Name.LocalName, @"^(source)$")).FirstOrDefault() != null)
                     pType = "journal";
 
-                r.SetAttributeValue("publication-type", pType);
+                if (r.Attribute("publication-type") == null) r.SetAttributeValue("publication-type", pType);
             }
             //end
 
@@ -529,7 +530,7 @@ namespace Word2XML
                 }
 
                 //finalize structured nlm ref xml
-                string strOutXML = FinalizeNLMXML(string.Join("\n", reversedNodes.Select(r => r.ToString())), insertIdAttr, null, false, null, null, jsonname);
+                string strOutXML = FinalizeNLMXML(string.Join("\n", reversedNodes.Select(r => r.ToString())), insertIdAttr, insertIdAttr ? id : null, false, null, null, jsonname);
                 return strOutXML;
             }
             catch (Exception)
@@ -661,7 +662,7 @@ namespace Word2XML
                         var index = CheckTagIndex(oldReferenceMV, ref position);
                         if (index > 0 && newReferenceMV.Count > 0 && newReferenceMV.Count >= index)
                         {
-                            Match m0 = Regex.Match(newReferenceMV[index - 1].Value, string.Format("^({0})$", nFNM));
+                            Match m0 = Regex.Match(newReferenceMV[index - 1].Value, string.Format("^({0})$", Regex.Escape(nFNM)));
                             if (m0.Success)
                             {
                                 outReference = outReference.Substring(0, newReferenceMV[index - 1].Index) + string.Format(@"<{1}><surname>{0}</surname></{1}>", nFNM.Replace(@"\b", string.Empty).Replace(@"\.", "."), name) + outReference.Substring((outReference.Substring(0, newReferenceMV[index - 1].Index).Length + newReferenceMV[index - 1].Value.Length));
@@ -852,7 +853,7 @@ namespace Word2XML
                 }
                 if (isRepeated)
                 {
-                    if (matchCollection.Count == 1)
+                    if (value == matchCollection.Count)
                     {
                         value = -1;
                         break;
