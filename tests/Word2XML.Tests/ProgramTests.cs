@@ -42,12 +42,13 @@ namespace Word2XML.Tests
             Assert.Matches(@"<figure xml:id=""paper-fig-0001"">\s*<label>1.</label>\s*<title type=""figureName"">Figure</title>[\s\S]*<caption>Overview of things</caption>", xml);
             Assert.Contains("<tabular xml:id=\"paper-tbl-0001\">", xml);
             Assert.Contains("<featureFixed xml:id=\"paper-feafxd-0001\">", xml);
-            Assert.Contains("(see <link href=\"paper-fig-0001\">Figure 1</link> and <link href=\"paper-tbl-0001\">Table 1</link>)", xml);
-            Assert.Matches(@"<bib xml:id=""paper-bib-0001""><citation type=""journal""[^>]*><author><familyName>Smith</familyName>, <givenNames>J.</givenNames></author>[^\n]*<pubYear year=""2010"">2010</pubYear>[^\n]*<journalTitle><i>Journal of Things</i></journalTitle>, <vol>5</vol><issue>\(2\)</issue>, <pageFirst>10</pageFirst>&ndash;<pageLast>20</pageLast>", xml);
+            Assert.Contains("(see <link href=\"paper-fig-0001\">Figure 1</link> and <link href=\"paper-tbl-0001\">Table 1</link>, <link href=\"paper-tbl-0002\">Table 10</link>)", xml);
+            Assert.Matches(@"<bib xml:id=""paper-bib-0001""><citation type=""journal""[^>]*><author><familyName>Smith</familyName>, <givenNames>J.</givenNames></author>[^\n]*<pubYear year=""2010"">2010</pubYear>\). <articleTitle>A title of the article</articleTitle>\. <journalTitle><i>Journal of Things</i></journalTitle>, <vol>5</vol><issue>\(2\)</issue>, <pageFirst>10</pageFirst>&ndash;<pageLast>20</pageLast>", xml);
             Assert.Contains("<pubYear year=\"2012\">2012</pubYear>", xml);
             Assert.Contains("<link href=\"paper-bib-0001\">Smith and Jones (2010)</link>", xml);
             Assert.Contains("<link href=\"paper-bib-0002\">Brown et al. (2012)</link>", xml);
-            Assert.Contains("Caf&eacute; &ndash; &ldquo;quoted&rdquo; first; Smith&apos;s method.", xml);
+            Assert.Contains("Caf&eacute; &ndash; &ldquo;quoted&rdquo; first; Smith&apos;s method. &#x1D400;&#x0101;", xml);
+            Assert.Contains("<Key_x0020_words>\n<p>alpha; beta</p></Key_x0020_words>", xml);
             Assert.DoesNotContain(xml, c => c > 127);
             Assert.Equal(new[] { "well- known" }, File.ReadAllLines(Path.Combine(folder, "paper_hyphen-words.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "paper_bk.docx")));

@@ -36,7 +36,7 @@ namespace Word2XML
             try
             {
                 List<string> todocx = new List<string>();
-                string path = args[0];
+                string path = args.FirstOrDefault();
 
                 if (args.Count() > 0)
                 {
@@ -287,7 +287,7 @@ namespace Word2XML
 
                         if (citationPattern.Value[0].Count() > 1)
                         {
-                            twoFirstPatternOne = @"((" + twoFirstPatternOne + @")|(" + citationPattern.Value[0][0] + @",?[\s](<i>)?et[\s]?al\.?(</i>)?))";
+                            twoFirstPatternOne = @"((" + twoFirstPatternOne + @")|(" + Regex.Escape(citationPattern.Value[0][0]).Replace(@"\ ", " ") + @",?[\s](<i>)?et[\s]?al\.?(</i>)?))";
                         }
 
                         string twoFirstPatternPlus = twoFirstPatternOne + @"[\.,]*[\s]+(" + twoSecondYearPattern + @"|\(" + twoSecondYearPattern + @"\))";
@@ -321,7 +321,7 @@ namespace Word2XML
                         }
                         if (citationPattern.Value[0].Count() > 1)
                         {
-                            pattern = @"(" + citationPattern.Value[0][0] + @"[\.,]*[\s](" + twoSecondYearPattern + @"|\(" + twoSecondYearPattern + @"\)))";
+                            pattern = @"(" + Regex.Escape(citationPattern.Value[0][0]).Replace(@"\ ", " ") + @"[\.,]*[\s](" + twoSecondYearPattern + @"|\(" + twoSecondYearPattern + @"\)))";
                         }
 
                         if (!string.IsNullOrWhiteSpace(pattern))
@@ -512,7 +512,7 @@ namespace Word2XML
                             XAttribute xEA = xePrTag.Attribute("val");
                             if (xEA != null)
                             {
-                                XElement xENew = new XElement(xEA.Value, xE.Nodes());
+                                XElement xENew = new XElement(XmlConvert.EncodeLocalName(xEA.Value), xE.Nodes());
                                 xE.ReplaceWith(xENew);
                             }
                         }
@@ -715,11 +715,11 @@ namespace Word2XML
                         {
                             string TalName = tableID.Value.Replace(".", "\\.");
                             TalName = Regex.Replace(TalName, @"(\.)$", ".? ");
-                            Match refCitMatch = Regex.Match(xEStr, TalName, RegexOptions.IgnoreCase);
+                            Match refCitMatch = Regex.Match(xEStr, TalName + @"(?!\d)", RegexOptions.IgnoreCase);
 
                             if (refCitMatch.Success)
                             {
-                                xEStr = xEStr.Replace(refCitMatch.Value, "<link href=\"" + tableID.Key + "\">" + refCitMatch.Value + "</link>");
+                                xEStr = Regex.Replace(xEStr, Regex.Escape(refCitMatch.Value) + @"(?!\d)", m => "<link href=\"" + tableID.Key + "\">" + m.Value + "</link>");
                                 xE.ReplaceWith(XElement.Parse(xEStr));
                             }
                         }
@@ -866,6 +866,7 @@ namespace Word2XML
 
                 foreach (XElement xE in xDoc.XPathSelectElements("//table").Reverse().ToList())
                 {
+                    maxCol = 0;
                     foreach (XElement className in xE.Descendants("row").ToList())
                     {
                         maxCellPerRow = 0;
@@ -885,7 +886,7 @@ namespace Word2XML
                     XElement tgroupE = xE.Descendants("tgroup").FirstOrDefault();
                     if (tgroupE != null)
                     {
-                        for (int counter = maxCellPerRow; counter > 0; counter--)
+                        for (int counter = maxCol; counter > 0; counter--)
                         {
                             tgroupE.AddFirst(new XElement("colspec", new XAttribute("colnum", counter), new XAttribute("align", "left")));
                         }
@@ -1212,7 +1213,7 @@ namespace Word2XML
 
                 }
 
-
+                ElementClean("//citation//*[name() = name(..)]", false);
 
                 foreach (XElement xE in xDoc.XPathSelectElements("//year").Reverse().ToList())
                 {
@@ -1386,7 +1387,7 @@ namespace Word2XML
                         outputStr = Regex.Replace(outputStr, @"(</caption>)(</figure>)", "$1\r\n$2");
                         outputStr = Regex.Replace(outputStr, @"<span type=""computerUserInput""></span>", "");
                    
-                        MatchCollection matchUnicode = Regex.Matches(outputStr, @"[^ A-Za-z0-9!~`@#\$%\^\&\*\(\)\[\]\{\}'\"";\:/\?\>\<,\.\\|\-=\=_\r\n\s]");
+                        MatchCollection matchUnicode = Regex.Matches(outputStr, @"[\uD800-\uDBFF][\uDC00-\uDFFF]|[^ A-Za-z0-9!~`@#\$%\^\&\*\(\)\[\]\{\}'\"";\:/\?\>\<,\.\\|\-=\=_\r\n\s]");
 
                         foreach (Match tm in matchUnicode.Cast<Match>().Reverse())
                         {
@@ -1412,6 +1413,10 @@ namespace Word2XML
                                         }
 
                                     }
+                                }
+                                else if (tm.Value[0] > 0x7F)
+                                {
+                                    outputStr = outputStr.Replace(tm.Value, "&#x" + sb + ";");
                                 }
                             }
 
