@@ -116,10 +116,10 @@ namespace Word2XML.Tests
 
             XElement section = program.xDoc.Root.Element("section");
             Assert.Equal("<p type=\"Heading2\">Title</p><span><b>onetwo</b></span><p>\u00e9</p>", Program.GetInnerXML(section).Replace("\r\n", "").Replace("\n", "").Replace("  ", ""));
-            Assert.Equal(0, program.checkelement(section));
+            Assert.Equal(0, program.HeadingLevel(section));
             program.ElementRename("//p[@type]", "h2");
-            Assert.Equal(2, program.checkelement(section));
-            Assert.Equal(new[] { 0xE9, 0x1F600 }, Program.StrintToInt("\u00e9\U0001F600"));
+            Assert.Equal(2, program.HeadingLevel(section));
+            Assert.Equal(new[] { 0xE9, 0x1F600 }, Program.StringToCodePoints("\u00e9\U0001F600"));
         }
     }
 }

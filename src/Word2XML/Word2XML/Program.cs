@@ -36,7 +36,6 @@ namespace Word2XML
             try
             {
                 List<string> todocx = new List<string>();
-                string path = args.FirstOrDefault();
 
                 if (args.Count() > 0)
                 {
@@ -68,12 +67,10 @@ namespace Word2XML
                 Program obj = new Program();
                 if (args.Count() > 0)
                 {
-                    string oFilename = args[0];
                     foreach (string docName in args)
                     {
                         cid = Path.GetFileNameWithoutExtension(docName);
                         object docNameP = docName;
-                        oFilename = docName;
                         Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
                         Microsoft.Office.Interop.Word.Documents wordDocs = wordApp.Documents;
                         
@@ -142,7 +139,7 @@ namespace Word2XML
                         ((Microsoft.Office.Interop.Word._Application)wordApp).Quit();
                         
                         if (File.Exists(backupDocName)) File.Delete(backupDocName);
-                        obj.preprocess(obj.xDoc, oFilename, exepath);
+                        obj.preprocess(obj.xDoc, docName, exepath);
                     }
                 }
 
@@ -163,8 +160,8 @@ namespace Word2XML
             {
                 Dictionary<string, Dictionary<string, string>> yearLinking = new Dictionary<string, Dictionary<string, string>>(); //this dictionary will use year+first author name as the key to link them together
                 Dictionary<string, Dictionary<string, string>> yearLinkingSecondLevel = new Dictionary<string, Dictionary<string, string>>(); //this dictionary will use year+first author name as the key to link them together
-                Dictionary<string, Dictionary<string, string>> patterToLink = new Dictionary<string, Dictionary<string, string>>(); //this dictionary will use a citation pattern as key to link 
-                Dictionary<string, Dictionary<string, string>> patterToLinkAuxiliary = new Dictionary<string, Dictionary<string, string>>(); //this dictionary will use a citation pattern as key to link
+                Dictionary<string, Dictionary<string, string>> patternToLink = new Dictionary<string, Dictionary<string, string>>(); //this dictionary will use a citation pattern as key to link 
+                Dictionary<string, Dictionary<string, string>> patternToLinkAuxiliary = new Dictionary<string, Dictionary<string, string>>(); //this dictionary will use a citation pattern as key to link
                 Dictionary<string, List<string[]>> citationPatterns = new Dictionary<string, List<string[]>>();
                 foreach (XElement tagXE in refEle.Descendants("citation").ToList())
                 {
@@ -176,7 +173,7 @@ namespace Word2XML
                     {
                         if (!citationPatterns.ContainsKey(refID))
                         {
-                            citationPatterns.Add(refID, new[] { tagXENames.Select(r => r.Value).ToArray(), new[] { tagXEYear != null ? tagXEYear.Value : "" } }.ToList());
+                            citationPatterns.Add(refID, new[] { tagXENames.Select(r => r.Value).ToArray(), new[] { tagXEYear.Value } }.ToList());
                         }
 
                         Match matchYearLink = Regex.Match(tagXEYear.Value, @"([\d]{4})"); //only links to year, not considering letter suffix. This will be used to link to first author name and year key in the dictionary
@@ -184,7 +181,7 @@ namespace Word2XML
 
                         if (matchYearLink.Success)
                         {
-                            List<string> authNames = tagXENames.OfType<XElement>().Select(r => r.Value).ToList();
+                            List<string> authNames = tagXENames.Select(r => r.Value).ToList();
 
                             string pattern = Regex.Escape(string.Join(", ", authNames)).Replace(@"\ ", " ").Replace(@"\.", @"\.?");
 
@@ -197,7 +194,7 @@ namespace Word2XML
                                 pattern += @"(?:'s)?";
                             }
 
-                            string patternTwo = Regex.Replace(pattern, @"^(.*?)(, )([^,]*?)$", @"$1 (?:and|&|&amp;) $3");
+                            string patternWithAnd = Regex.Replace(pattern, @"^(.*?)(, )([^,]*?)$", @"$1 (?:and|&|&amp;) $3");
 
                             if (tagXENames.Count > 1)
                             {
@@ -205,29 +202,29 @@ namespace Word2XML
                                 if (tagXENames.Count > 2)
                                 {
                                     string patternForEtAl = "(" + authNames[0].Replace(@"\ ", " ") + @" (?:<i>)?et[\s]?al\.?(?:</i>)?)";
-                                    if (!patterToLinkAuxiliary.ContainsKey(patternForEtAl))
+                                    if (!patternToLinkAuxiliary.ContainsKey(patternForEtAl))
                                     {
-                                        patterToLinkAuxiliary.Add(patternForEtAl, new Dictionary<string, string>());
-                                        patterToLinkAuxiliary[patternForEtAl].Add(matchPatternLink.Value, refID);
+                                        patternToLinkAuxiliary.Add(patternForEtAl, new Dictionary<string, string>());
+                                        patternToLinkAuxiliary[patternForEtAl].Add(matchPatternLink.Value, refID);
                                     }
-                                    else if (patterToLinkAuxiliary.ContainsKey(patternForEtAl) && !patterToLinkAuxiliary[patternForEtAl].ContainsKey(matchPatternLink.Value))
+                                    else if (patternToLinkAuxiliary.ContainsKey(patternForEtAl) && !patternToLinkAuxiliary[patternForEtAl].ContainsKey(matchPatternLink.Value))
                                     {
-                                        patterToLinkAuxiliary[patternForEtAl].Add(matchPatternLink.Value, refID);
+                                        patternToLinkAuxiliary[patternForEtAl].Add(matchPatternLink.Value, refID);
                                     }
                                 }
 
-                                if (!patterToLink.ContainsKey(patternTwo))
+                                if (!patternToLink.ContainsKey(patternWithAnd))
                                 {
-                                    patterToLink.Add(patternTwo, new Dictionary<string, string>());
-                                    patterToLink[patternTwo].Add(matchPatternLink.Value, refID);
+                                    patternToLink.Add(patternWithAnd, new Dictionary<string, string>());
+                                    patternToLink[patternWithAnd].Add(matchPatternLink.Value, refID);
                                 }
-                                else if (patterToLink.ContainsKey(patternTwo) && !patterToLink[patternTwo].ContainsKey(matchPatternLink.Value))
+                                else if (patternToLink.ContainsKey(patternWithAnd) && !patternToLink[patternWithAnd].ContainsKey(matchPatternLink.Value))
                                 {
-                                    patterToLink[patternTwo].Add(matchPatternLink.Value, refID);
+                                    patternToLink[patternWithAnd].Add(matchPatternLink.Value, refID);
                                 }
                             }
 
-                            XElement nameXE = tagXENames.OfType<XElement>().FirstOrDefault();
+                            XElement nameXE = tagXENames.FirstOrDefault();
 
                             if (!yearLinking.ContainsKey(nameXE.Value)) //Check if the first author + year already exists in the dictionary
                             {
@@ -245,8 +242,6 @@ namespace Word2XML
                             {
                                 int suffix = yearLinkingSecondLevel[nameXE.Value].Keys.Count() + 1;
 
-                                int pubYear = suffix / 2;
-
                                 yearLinkingSecondLevel[nameXE.Value].Add(matchYearLink.Value + suffix.ToString(), refID);
                                 yearLinkingSecondLevel[nameXE.Value].Add(suffix.ToString(), refID);
                             }
@@ -254,84 +249,75 @@ namespace Word2XML
                     }
                 }
 
-                int countParagraphs = 0;
-                
                 //Start Adding Linking
                 foreach (XElement xE in refEle.XPathSelectElements("//p").Reverse().ToList())
                 {
                     bool hasLinks = false;
                     bool hasAuxiliaryLinks = false;
                     string textRep = Program.GetInnerXML(xE);
-                    string TempPattern = string.Empty;
                   
                     foreach (KeyValuePair<string, List<string[]>> citationPattern in citationPatterns)
                     {
-                        string twoSecondYearPattern = string.Join(", ", citationPattern.Value[1]);
-                        Match yearidmatch = Regex.Match(twoSecondYearPattern, @"([\d]{4}[a-z]?)");
-                        if (yearidmatch.Success)
+                        string yearPattern = string.Join(", ", citationPattern.Value[1]);
+                        Match yearMatch = Regex.Match(yearPattern, @"([\d]{4}[a-z]?)");
+                        if (yearMatch.Success)
                         {
-                            twoSecondYearPattern = yearidmatch.Value;
+                            yearPattern = yearMatch.Value;
                         }
 
-                        string twoFirstPattern = Regex.Escape(string.Join(", ", citationPattern.Value[0])).Replace(@"\ ", " ");
-                        if (Regex.IsMatch(twoFirstPattern, @"(s)$"))
+                        string namesPattern = Regex.Escape(string.Join(", ", citationPattern.Value[0])).Replace(@"\ ", " ");
+                        if (Regex.IsMatch(namesPattern, @"(s)$"))
                         {
-                            twoFirstPattern = Regex.Replace(twoFirstPattern, @"(s)$", "'?$1", RegexOptions.IgnoreCase);
+                            namesPattern = Regex.Replace(namesPattern, @"(s)$", "'?$1", RegexOptions.IgnoreCase);
                         }
                         else
                         {
-                            twoFirstPattern += @"('s)?";
+                            namesPattern += @"('s)?";
                         }
 
-                        string twoFirstPatternOne = Regex.Replace(twoFirstPattern, @"^(.*?)(, )([^,]*?)$", @"$1,? (and|&|&amp;) $3");
+                        string authorsPattern = Regex.Replace(namesPattern, @"^(.*?)(, )([^,]*?)$", @"$1,? (and|&|&amp;) $3");
 
                         if (citationPattern.Value[0].Count() > 1)
                         {
-                            twoFirstPatternOne = @"((" + twoFirstPatternOne + @")|(" + Regex.Escape(citationPattern.Value[0][0]).Replace(@"\ ", " ") + @",?[\s](<i>)?et[\s]?al\.?(</i>)?))";
+                            authorsPattern = @"((" + authorsPattern + @")|(" + Regex.Escape(citationPattern.Value[0][0]).Replace(@"\ ", " ") + @",?[\s](<i>)?et[\s]?al\.?(</i>)?))";
                         }
 
-                        string twoFirstPatternPlus = twoFirstPatternOne + @"[\.,]*[\s]+(" + twoSecondYearPattern + @"|\(" + twoSecondYearPattern + @"\))";
-                        
-                        if (!string.IsNullOrWhiteSpace(twoFirstPatternOne) && !string.IsNullOrWhiteSpace(TempPattern) && string.Compare(twoFirstPatternOne, TempPattern, true) == 0)
-                        {
-                        }
+                        string authorsYearPattern = authorsPattern + @"[\.,]*[\s]+(" + yearPattern + @"|\(" + yearPattern + @"\))";
 
-                        twoFirstPatternPlus = twoFirstPatternPlus.Replace(" ", "[\\s]");
+                        authorsYearPattern = authorsYearPattern.Replace(" ", "[\\s]");
 
-                        System.Text.RegularExpressions.MatchCollection matchesTwo = Regex.Matches(textRep, twoFirstPatternPlus, RegexOptions.IgnoreCase);
+                        System.Text.RegularExpressions.MatchCollection matches = Regex.Matches(textRep, authorsYearPattern, RegexOptions.IgnoreCase);
 
-                        foreach (Match matchTwo in matchesTwo.Cast<Match>())
+                        foreach (Match match in matches.Cast<Match>())
                         {
                             hasLinks = true;
-                            textRep = textRep.Replace(matchTwo.Value, string.Format(@"<xref ref-type=""bibr"" rid=""{0}"">" + matchTwo.Value + "</xref>", citationPattern.Key));
+                            textRep = textRep.Replace(match.Value, string.Format(@"<xref ref-type=""bibr"" rid=""{0}"">" + match.Value + "</xref>", citationPattern.Key));
                         }
-
-                        TempPattern = twoSecondYearPattern;
                     }
                     
 
                     foreach (KeyValuePair<string, List<string[]>> citationPattern in citationPatterns)
                     {
                         string pattern = string.Empty;
-                        string twoSecondYearPattern = string.Join(", ", citationPattern.Value[1]);
-                        Match yearidmatch = Regex.Match(twoSecondYearPattern, @"([\d]{4}[a-z]?)");
-                        if (yearidmatch.Success)
+                        string yearPattern = string.Join(", ", citationPattern.Value[1]);
+                        Match yearMatch = Regex.Match(yearPattern, @"([\d]{4}[a-z]?)");
+                        if (yearMatch.Success)
                         {
-                            twoSecondYearPattern = yearidmatch.Value;
+                            yearPattern = yearMatch.Value;
                         }
                         if (citationPattern.Value[0].Count() > 1)
                         {
-                            pattern = @"(" + Regex.Escape(citationPattern.Value[0][0]).Replace(@"\ ", " ") + @"[\.,]*[\s](" + twoSecondYearPattern + @"|\(" + twoSecondYearPattern + @"\)))";
+                            pattern = @"(" + Regex.Escape(citationPattern.Value[0][0]).Replace(@"\ ", " ") + @"[\.,]*[\s](" + yearPattern + @"|\(" + yearPattern + @"\)))";
                         }
 
                         if (!string.IsNullOrWhiteSpace(pattern))
                         {
-                            System.Text.RegularExpressions.MatchCollection matchesTwo = Regex.Matches(textRep, pattern, RegexOptions.IgnoreCase);
+                            System.Text.RegularExpressions.MatchCollection matches = Regex.Matches(textRep, pattern, RegexOptions.IgnoreCase);
 
-                            foreach (Match matchTwo in matchesTwo.Cast<Match>())
+                            foreach (Match match in matches.Cast<Match>())
                             {
                                 hasLinks = true;
-                                textRep = textRep.Replace(matchTwo.Value, string.Format(@"<xref ref-type=""bibr"" rid=""{0}"">" + matchTwo.Value + "</xref>", citationPattern.Key));
+                                textRep = textRep.Replace(match.Value, string.Format(@"<xref ref-type=""bibr"" rid=""{0}"">" + match.Value + "</xref>", citationPattern.Key));
                             }
                         }
                     }
@@ -360,7 +346,7 @@ namespace Word2XML
             return innerXml.ToString();
         }
 
-        public static List<int> StrintToInt(string stringValue)
+        public static List<int> StringToCodePoints(string stringValue)
         {
             List<int> ret = new List<int>();
             if (!string.IsNullOrWhiteSpace(stringValue))
@@ -397,9 +383,9 @@ namespace Word2XML
                 nsm.AddNamespace("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 
                 XmlDocument xmlDoc = new XmlDocument();
-                using (var DocXMLRader = doc.CreateReader())
+                using (var docXmlReader = doc.CreateReader())
                 {
-                    xmlDoc.Load(DocXMLRader);
+                    xmlDoc.Load(docXmlReader);
                 }
 
                 this.xmlDoc = xmlDoc;
@@ -411,7 +397,7 @@ namespace Word2XML
                 RemoveNameSpace();
 
 
-                string outFilenameC = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + "_hyphen-words" + ".txt");
+                string hyphenWordsFile = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + "_hyphen-words" + ".txt");
 
                 List<string> hyphenatedWords = new List<string>();
 
@@ -438,7 +424,7 @@ namespace Word2XML
 
                 if (hyphenatedWords.Count > 0)
                 {
-                    File.WriteAllLines(outFilenameC, hyphenatedWords.ToArray());
+                    File.WriteAllLines(hyphenWordsFile, hyphenatedWords.ToArray());
                 }
 
                 ElementCoverBelow("//p[child::pPr[descendant::i and descendant::b]]", new XElement("em"));
@@ -713,9 +699,9 @@ namespace Word2XML
                         string xEStr = xE.ToString(SaveOptions.DisableFormatting);
                         if (!string.IsNullOrWhiteSpace(xEStr))
                         {
-                            string TalName = tableID.Value.Replace(".", "\\.");
-                            TalName = Regex.Replace(TalName, @"(\.)$", ".? ");
-                            Match refCitMatch = Regex.Match(xEStr, TalName + @"(?!\d)", RegexOptions.IgnoreCase);
+                            string labelPattern = tableID.Value.Replace(".", "\\.");
+                            labelPattern = Regex.Replace(labelPattern, @"(\.)$", ".? ");
+                            Match refCitMatch = Regex.Match(xEStr, labelPattern + @"(?!\d)", RegexOptions.IgnoreCase);
 
                             if (refCitMatch.Success)
                             {
@@ -731,7 +717,7 @@ namespace Word2XML
 
                 foreach (XElement SxE in xDoc.XPathSelectElements("//section").Reverse())
                 {
-                    int headingCount = checkelement(SxE, true);
+                    int headingCount = HeadingLevel(SxE, true);
                     XNode nextNode = SxE.NextNode;
                     while (nextNode != null)
                     {
@@ -739,7 +725,7 @@ namespace Word2XML
 
                         if (nextElement != null && nextElement.Name == "section")
                         {
-                            int nextHeadingCount = checkelement(nextElement, true);
+                            int nextHeadingCount = HeadingLevel(nextElement, true);
 
                             if (nextHeadingCount > headingCount)
                             {
@@ -817,12 +803,12 @@ namespace Word2XML
                 XElement meContentMeta = new XElement("contentMeta");
 
 
-                XElement xETItle = xDoc.XPathSelectElement("//body/section[1]/p[@class='Title'][1] | //body/p[@class='Title'][1]");
+                XElement xETitle = xDoc.XPathSelectElement("//body/section[1]/p[@class='Title'][1] | //body/p[@class='Title'][1]");
                 XElement xEHead = xDoc.XPathSelectElement("//body/section[1]/p[@class='Heading1'][1] | //body/p[@class='Heading1'][1]");
 
-                if (xETItle != null)
+                if (xETitle != null)
                 {
-                    meContentMeta.Add(new XElement("titleGroup", new XElement("title", new XAttribute("type", "main"), new XAttribute("sort", xETItle.Value.ToUpper()))));
+                    meContentMeta.Add(new XElement("titleGroup", new XElement("title", new XAttribute("type", "main"), new XAttribute("sort", xETitle.Value.ToUpper()))));
                     meMetaMeHeader.Add(meContentMeta);
                 }
 
@@ -859,7 +845,7 @@ namespace Word2XML
                 }
                 ElementCoverBelow("//table[not(child::tgroup)]", new XElement("tgroup"));
 
-                int maxCellPerRow = 0;
+                int colNumber = 0;
                 int maxCol = 0;
                 ElementRename("//tr", "row");
                 ElementRename("//td", "entry");
@@ -867,16 +853,16 @@ namespace Word2XML
                 foreach (XElement xE in xDoc.XPathSelectElements("//table").Reverse().ToList())
                 {
                     maxCol = 0;
-                    foreach (XElement className in xE.Descendants("row").ToList())
+                    foreach (XElement row in xE.Descendants("row").ToList())
                     {
-                        maxCellPerRow = 0;
-                        foreach (XElement cName in className.Elements("entry").ToList())
+                        colNumber = 0;
+                        foreach (XElement entry in row.Elements("entry").ToList())
                         {
-                            maxCellPerRow = maxCellPerRow + 1;
-                            cName.SetAttributeValue("valign", "top");
-                            cName.SetAttributeValue("colname", "col" + maxCellPerRow.ToString());
+                            colNumber = colNumber + 1;
+                            entry.SetAttributeValue("valign", "top");
+                            entry.SetAttributeValue("colname", "col" + colNumber.ToString());
                         }
-                        if (maxCol < maxCellPerRow) maxCol = maxCellPerRow;
+                        if (maxCol < colNumber) maxCol = colNumber;
 
 
                     }
@@ -978,10 +964,10 @@ namespace Word2XML
 
                 foreach (XElement xE in xDoc.XPathSelectElements("//section").ToList())
                 {
-                    XElement xttile = xE.Element("title");
-                    if (xttile != null)
+                    XElement xTitle = xE.Element("title");
+                    if (xTitle != null)
                     {
-                        string headingTitle = xttile.Value;
+                        string headingTitle = xTitle.Value;
                         headingTitle = Regex.Replace(headingTitle, @"<label>([^><]+)</label>","");
                         if (!string.IsNullOrWhiteSpace(headingTitle) && Regex.IsMatch(headingTitle, "^(references?)$", RegexOptions.IgnoreCase))
                         {
@@ -1008,10 +994,10 @@ namespace Word2XML
                 
                 foreach (XElement xE in xDoc.XPathSelectElements("//section").ToList())
                 {
-                    XElement xttile = xE.Element("title");
-                    if (xttile != null)
+                    XElement xTitle = xE.Element("title");
+                    if (xTitle != null)
                     {
-                        string headingTitle = xttile.Value;
+                        string headingTitle = xTitle.Value;
                         headingTitle = Regex.Replace(headingTitle, @"<label>([^><]+)</label>", "");
                         if (!string.IsNullOrWhiteSpace(headingTitle) && Regex.IsMatch(headingTitle, "^(references?)$", RegexOptions.IgnoreCase))
                         {
@@ -1029,7 +1015,7 @@ namespace Word2XML
                         }
 
                         //Prorcess Headings
-                        xttile.ReplaceWith(new XElement("title", xttile.Value));
+                        xTitle.ReplaceWith(new XElement("title", xTitle.Value));
 
                     }
                 }
@@ -1045,17 +1031,17 @@ namespace Word2XML
                         XText xNode = nextNode as XText;
                         if (xNode != null && Regex.IsMatch(xNode.Value, "^([\\.,] )$"))
                         {
-                            XNode preNode = nextNode.NextNode;
+                            XNode followingNode = nextNode.NextNode;
 
-                            if (preNode != null && preNode.NodeType == XmlNodeType.Element)
+                            if (followingNode != null && followingNode.NodeType == XmlNodeType.Element)
                             {
-                                XElement preEleNext = preNode as XElement;
-                                if (preEleNext != null && preEleNext.Name.LocalName == xE.Name.LocalName)
+                                XElement followingElement = followingNode as XElement;
+                                if (followingElement != null && followingElement.Name.LocalName == xE.Name.LocalName)
                                 {
                                     xE.Add(nextNode);
-                                    xE.Add(preEleNext.Nodes());
+                                    xE.Add(followingElement.Nodes());
                                     nextNode.Remove();
-                                    preNode.Remove();
+                                    followingNode.Remove();
                                 }
                             }
 
@@ -1073,8 +1059,8 @@ namespace Word2XML
                     if (yM.Success)
                     {
                         rawText = yM.Groups[1].Value;
-                        string styleNoes = StyleName(rawText);
-                        xeStr = xeStr.Replace(yM.Groups[1].Value, styleNoes);
+                        string styledNames = StyleName(rawText);
+                        xeStr = xeStr.Replace(yM.Groups[1].Value, styledNames);
                         xeStr = xeStr.Replace(yM.Groups[2].Value, "<year>" + yM.Groups[2].Value + "</year>");
                         try
                         {
@@ -1095,8 +1081,8 @@ namespace Word2XML
                     {
                         rawText = yM.Groups[1].Value;
 
-                        string styleNoes = StyleName(rawText);
-                        xeStr = xeStr.Replace(yM.Groups[1].Value , styleNoes);
+                        string styledNames = StyleName(rawText);
+                        xeStr = xeStr.Replace(yM.Groups[1].Value , styledNames);
 
                         xeStr = xeStr.Replace(yM.Groups[2].Value, "<bookTitle>" + yM.Groups[2].Value + "</bookTitle>");
                         xeStr = Regex.Replace(xeStr, @"\b((\d{4})[a-z]?)\b", @"<year>$1</year>");
@@ -1119,8 +1105,8 @@ namespace Word2XML
                     if (yM.Success)
                     {
                         rawText = yM.Groups[1].Value;
-                        string styleNoes = StyleName(rawText);
-                        xeStr = xeStr.Replace(yM.Groups[1].Value,styleNoes);
+                        string styledNames = StyleName(rawText);
+                        xeStr = xeStr.Replace(yM.Groups[1].Value,styledNames);
 
                         xeStr = xeStr.Replace(yM.Groups[2].Value, "<bookTitle>" + yM.Groups[2].Value + "</bookTitle>");
                         xeStr = Regex.Replace(xeStr, @"\b((\d{4})[a-z]?)\b", @"<year>$1</year>");
@@ -1165,9 +1151,8 @@ namespace Word2XML
                     {
                         try
                         {
-                            string StrCounter = strC.Replace(matchC.Value, "<journalTitle>" + matchC.Groups[1].Value + "</journalTitle>, <vol>" + matchC.Groups[2].Value + "</vol>, <pageFirst>" + matchC.Groups[3].Value + "</pageFirst>");
-                            XElement xEC = XElement.Parse(StrCounter);
-                            StrCounter = xEC.ToString();
+                            string strReplaced = strC.Replace(matchC.Value, "<journalTitle>" + matchC.Groups[1].Value + "</journalTitle>, <vol>" + matchC.Groups[2].Value + "</vol>, <pageFirst>" + matchC.Groups[3].Value + "</pageFirst>");
+                            XElement xEC = XElement.Parse(strReplaced);
                             xE.ReplaceWith(xEC);
                         }
                         catch { }
@@ -1184,9 +1169,8 @@ namespace Word2XML
                     {
                         try
                         {
-                            string StrCounter = strC.Replace(matchC.Value, matchC.Groups[1].Value + " <articleTitle>" + matchC.Groups[2].Value + "</articleTitle>" + matchC.Groups[3].Value + " <journalTitle>" + matchC.Groups[4].Value + "</journalTitle>" + matchC.Groups[5].Value + " <vol>" + matchC.Groups[6].Value + "</vol><issue>" + matchC.Groups[7].Value + "</issue>");
-                            XElement xEC = XElement.Parse(StrCounter);
-                            StrCounter = xEC.ToString();
+                            string strReplaced = strC.Replace(matchC.Value, matchC.Groups[1].Value + " <articleTitle>" + matchC.Groups[2].Value + "</articleTitle>" + matchC.Groups[3].Value + " <journalTitle>" + matchC.Groups[4].Value + "</journalTitle>" + matchC.Groups[5].Value + " <vol>" + matchC.Groups[6].Value + "</vol><issue>" + matchC.Groups[7].Value + "</issue>");
+                            XElement xEC = XElement.Parse(strReplaced);
                             xE.ReplaceWith(xEC);
                         }
                         catch { }
@@ -1203,9 +1187,8 @@ namespace Word2XML
                     {
                         try
                         {
-                            string StrCounter = strC.Replace(matchC.Value, matchC.Groups[1].Value + " <pageFirst>" + matchC.Groups[2].Value + "</pageFirst>" + matchC.Groups[3].Value + "<pageLast>" + matchC.Groups[4].Value + "</pageLast>");
-                            XElement xEC = XElement.Parse(StrCounter);
-                            StrCounter = xEC.ToString();
+                            string strReplaced = strC.Replace(matchC.Value, matchC.Groups[1].Value + " <pageFirst>" + matchC.Groups[2].Value + "</pageFirst>" + matchC.Groups[3].Value + "<pageLast>" + matchC.Groups[4].Value + "</pageLast>");
+                            XElement xEC = XElement.Parse(strReplaced);
                             xE.ReplaceWith(xEC);
                         }
                         catch { }
@@ -1321,10 +1304,10 @@ namespace Word2XML
 
                 foreach (XElement xE in xDoc.XPathSelectElements("//xref[@ref-type='bibr']").Reverse().ToList())
                 {
-                    XAttribute usidAtt = xE.Attribute("rid");
-                    if (usidAtt != null)
+                    XAttribute ridAtt = xE.Attribute("rid");
+                    if (ridAtt != null)
                     {
-                        XElement wrap = new XElement("link", new XAttribute("href", usidAtt.Value), xE.Value);
+                        XElement wrap = new XElement("link", new XAttribute("href", ridAtt.Value), xE.Value);
                         xE.ReplaceWith(wrap);
                     }
                 }
@@ -1393,7 +1376,7 @@ namespace Word2XML
                         {
                             sb = new StringBuilder();
 
-                            foreach (int myI in StrintToInt(tm.Value))
+                            foreach (int myI in StringToCodePoints(tm.Value))
                             {
                                 sb.AppendFormat("{0:X4}", myI);
                             }
@@ -1450,7 +1433,7 @@ namespace Word2XML
                 string collabNames = @"Inter-Michinoku Dasatinib Study Group|Currency|Awards|International|Doll[\u2019']?s House|to|of|service|commission|department|institute|university|organization|organisation|united|associations?|global|council|collaboration|group|Adult Obesity Facts|Bank|Foundations?|Canada Newswire|PR Newswire|Database|(?:Code Pink )?Staff|ben Israel, Menasseh|Research|Iop|CLC and EMPRI";
                 string suffixs = @"IV|III|II|Jn?r\.?|Sn?r\.?|2nd|3rd|4th";
                 string dutchLast = @"Voor|voor|Von|von|Ver|ver|Vanden|vanden|Van|van|Uit|uit|Uijt|uijt|Tot|tot|Ter|ter|Ten|ten|Te|te|Over|over|Op|op|Onder|onder|los|Le|le|La|la|In|in|Ibn|ibn|Het|het|El|el|Du|du|Do|do|dos|Di|di|Der|der|Den|den|Dello|dello|dell|Dela|dela|Del|del|De|de|Da|da|das|Bij|bij|Al|al|Aan|aan";
-                string fragleDutch = @"voor|von|ver|vanden|van|uit|uijt|tot|ter|ten|te|over|op|onder|los|le|la|in|ibn|het|el|du|do|dos|di|der|den|dello|dell|dela|del|de|da|das|bij|al|aan";
+                string dutchLastLower = @"voor|von|ver|vanden|van|uit|uijt|tot|ter|ten|te|over|op|onder|los|le|la|in|ibn|het|el|du|do|dos|di|der|den|dello|dell|dela|del|de|da|das|bij|al|aan";
                 str = Regex.Replace(str, @"([^,]) (et[\.]?[ ]?al)\b", "$1, $2", RegexOptions.IgnoreCase);
                 str = Regex.Replace(str, @",\s*,", ",");
                 str = Regex.Replace(str, @"\s+", " ").Trim();
@@ -1666,20 +1649,20 @@ namespace Word2XML
                 Match mQuotes = Regex.Match(str, string.Format(@"(\<surname\>((?:{0})[\u0027\u2019]?([ ](?:{0})[\u0027\u2019]?)*))[ ]+", dutchLast));
                 if (mQuotes.Success)
                 {
-                    mQuotes = Regex.Match(str, string.Format(@"(\<surname\>((?:{0})[\u0027\u2019]?([ ](?:{0})[\u0027\u2019]?)*))[ ]+", fragleDutch));
+                    mQuotes = Regex.Match(str, string.Format(@"(\<surname\>((?:{0})[\u0027\u2019]?([ ](?:{0})[\u0027\u2019]?)*))[ ]+", dutchLastLower));
                     if (mQuotes.Success)
                     {
-                        str = Regex.Replace(str, string.Format(@"(<surname>)((?:{0})['’]?(?:[ ](?:{0})['’]?)*)[ ]((?:(?:(?!</?surname>).)+)(?:</surname>))", fragleDutch), @"<particle>$2</particle> $1$3");
+                        str = Regex.Replace(str, string.Format(@"(<surname>)((?:{0})['’]?(?:[ ](?:{0})['’]?)*)[ ]((?:(?:(?!</?surname>).)+)(?:</surname>))", dutchLastLower), @"<particle>$2</particle> $1$3");
                     }
                 }
 
                 Match mQuote2 = Regex.Match(str, string.Format(@"(?:(([ ](?:{0})[\u0027\u2019]?)*([ ]((?:{0})[\u0027\u2019]?)))(?:</given-names>))", dutchLast));
                 if (mQuote2.Success)
                 {
-                    mQuote2 = Regex.Match(str, string.Format(@"(?:(([ ](?:{0})[\u0027\u2019]?)*([ ]((?:{0})[\u0027\u2019]?)))(?:</given-names>))", fragleDutch));
+                    mQuote2 = Regex.Match(str, string.Format(@"(?:(([ ](?:{0})[\u0027\u2019]?)*([ ]((?:{0})[\u0027\u2019]?)))(?:</given-names>))", dutchLastLower));
                     if (mQuote2.Success)
                     {
-                        str = Regex.Replace(str, string.Format(@"(<given-names>(?:(?!</?given-names>).)+)[ ]((?:(?:{0})['’]?)(?:[ ](?:(?:{0})['’]?))*)(</given-names>)", fragleDutch), @"$1$3 <particle>$2</particle>");
+                        str = Regex.Replace(str, string.Format(@"(<given-names>(?:(?!</?given-names>).)+)[ ]((?:(?:{0})['’]?)(?:[ ](?:(?:{0})['’]?))*)(</given-names>)", dutchLastLower), @"$1$3 <particle>$2</particle>");
                     }
                 }
 
@@ -1795,13 +1778,13 @@ namespace Word2XML
         {
             foreach (XElement xE in xDoc.XPathSelectElements(xpath).Reverse().ToList())
             {
-                XNode prev = xE.NextNode;
-                if (prev != null)
+                XNode next = xE.NextNode;
+                if (next != null)
                 {
-                    XElement prevEle = prev as XElement;
-                    if (prevEle != null && prevEle.Name.LocalName == after)
+                    XElement nextEle = next as XElement;
+                    if (nextEle != null && nextEle.Name.LocalName == after)
                     {
-                        prevEle.AddFirst(xE);
+                        nextEle.AddFirst(xE);
                         xE.Remove();
                     }
                 }
@@ -1813,10 +1796,10 @@ namespace Word2XML
         {
             foreach (XElement xE in xDoc.XPathSelectElements(xpath, nsm).Reverse().ToList())
             {
-                XNode prevNode = xE.NextNode;
-                while (prevNode != null)
+                XNode nextNode = xE.NextNode;
+                while (nextNode != null)
                 {
-                    XElement nextElement = prevNode as XElement;
+                    XElement nextElement = nextNode as XElement;
                     if (nextElement != null && nextElement.Name == xE.Name)
                     {
                         bool joinTag = true;
@@ -1838,7 +1821,7 @@ namespace Word2XML
                         if (joinTag)
                         {
                             xE.Add(nextElement.Nodes());
-                            prevNode.Remove();
+                            nextNode.Remove();
 
                         }
                     }
@@ -1846,7 +1829,7 @@ namespace Word2XML
                     {
                         break;
                     }
-                    prevNode = xE.NextNode;
+                    nextNode = xE.NextNode;
                 }
             }
         }
@@ -1868,7 +1851,7 @@ namespace Word2XML
         {
             foreach (XElement xE in xDoc.XPathSelectElements(xpath).Reverse().ToList())
             {
-                XAttribute atM = xE.Attributes().OfType<XAttribute>().Where(r => r.Name == name).FirstOrDefault();
+                XAttribute atM = xE.Attributes().Where(r => r.Name == name).FirstOrDefault();
                 if (atM != null)
                 {
                     xE.SetAttributeValue(update, atM.Value);
@@ -1880,7 +1863,7 @@ namespace Word2XML
         {
             foreach (XElement xE in xDoc.XPathSelectElements(xpath).Reverse().ToList())
             {
-                XAttribute atM = xE.Attributes().OfType<XAttribute>().Where(r => r.Name == name).FirstOrDefault();
+                XAttribute atM = xE.Attributes().Where(r => r.Name == name).FirstOrDefault();
                 if (atM != null)
                 {
                     atM.Remove();
@@ -1931,31 +1914,31 @@ namespace Word2XML
             }
         }
 
-        public int checkelement(XElement NE, bool attribute = false)
+        public int HeadingLevel(XElement element, bool attribute = false)
         {
             string name = string.Empty;
-            int tagString = 0;
-            XNode ps = NE.FirstNode;
-            if (ps != null)
+            int level = 0;
+            XNode firstNode = element.FirstNode;
+            if (firstNode != null)
             {
-                XElement pe = ps as XElement;
-                if (pe != null)
+                XElement firstElement = firstNode as XElement;
+                if (firstElement != null)
                 {
-                    name = pe.Name.LocalName;
-                    if (attribute && pe.Attribute("class") != null)
+                    name = firstElement.Name.LocalName;
+                    if (attribute && firstElement.Attribute("class") != null)
                     {
-                        name = pe.Attribute("class").Value;
+                        name = firstElement.Attribute("class").Value;
                     }
 
-                    Match matchCounter = Regex.Match(name, "^((?:h|index|heading)([0-9]))$", RegexOptions.IgnoreCase);
-                    if (matchCounter.Success)
+                    Match matchLevel = Regex.Match(name, "^((?:h|index|heading)([0-9]))$", RegexOptions.IgnoreCase);
+                    if (matchLevel.Success)
                     {
-                        tagString = Convert.ToInt32(matchCounter.Groups[2].Value);
+                        level = Convert.ToInt32(matchLevel.Groups[2].Value);
                     }
                 }
             }
             
-            return tagString;
+            return level;
         }
     }
 }
