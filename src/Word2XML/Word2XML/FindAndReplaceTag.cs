@@ -219,7 +219,7 @@ namespace Word2XML
         {
             foreach (var e0 in doc.XPathSelectElements(path).Reverse().ToList())
             {
-                XElement renamed = new XElement(name, new object[] { e0.Attributes(), e0.Nodes() });
+                XElement renamed = new XElement(name, e0.Attributes(), e0.Nodes());
                 e0.ReplaceWith(renamed);
             }
         }
@@ -250,7 +250,6 @@ namespace Word2XML
             {
                 if (current.NodeType == System.Xml.XmlNodeType.Text)
                 {
-                    XText text0 = current as XText; // value
                     // add to list
                     aggregate.Add(current);
                     current = current.NextNode;
@@ -348,7 +347,7 @@ namespace Word2XML
 
                 var nodes = document.XPathSelectElements("//ref").ToList();
                 var reversedNodes = new List<XElement>();
-                var versePositions = new Dictionary<int, int>();
+                var taggedPositions = new Dictionary<int, int>();
 
                 foreach (XElement e0 in nodes)
                 {
@@ -394,16 +393,7 @@ namespace Word2XML
                             foreach (var e2 in refWalk.OrderByDescending(x => x.Value.Length))
                             {
                                 string valueText = e2.Value;
-                                switch (e2.Name.LocalName)
-                                {
-                                    case "month":
-                                        int val;
-                                        if (int.TryParse(valueText, out val))
-                                        {
-                                        }
-                                        break;
-                                }
-                                ProcessTagContent(originalRefrence, ref versePositions, e2, valueText.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"), ref outReferece, e2.Name.LocalName);
+                                ProcessTagContent(originalRefrence, ref taggedPositions, e2, valueText.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"), ref outReferece, e2.Name.LocalName);
                             }
 
                             foreach (var e2 in authorNodes)
@@ -413,15 +403,15 @@ namespace Word2XML
                                     case "collab":
                                     case "groupName":
                                     case "institution":
-                                        ProcessTagContent(originalRefrence, ref versePositions, e2, e2.Value, ref outReferece, "collab");
+                                        ProcessTagContent(originalRefrence, ref taggedPositions, e2, e2.Value, ref outReferece, "collab");
                                         break;
                                     case "name":
                                     case "anonymous":
-                                        Citation(e2, e2.Name.LocalName, ref outReferece, originalRefrence, ref versePositions);
+                                        Citation(e2, e2.Name.LocalName, ref outReferece, originalRefrence, ref taggedPositions);
                                         break;
                                     case "etal":
                                     case "ellipsis":
-                                        Citation(e2, e2.Name.LocalName, ref outReferece, originalRefrence, ref versePositions);
+                                        Citation(e2, e2.Name.LocalName, ref outReferece, originalRefrence, ref taggedPositions);
                                         break;
                                     case "author":
                                     case "editor":
@@ -433,13 +423,13 @@ namespace Word2XML
                                                     case "collab":
                                                     case "groupName":
                                                     case "institution":
-                                                        ProcessTagContent(originalRefrence, ref versePositions, e3, e3.Value, ref outReferece, "collab");
+                                                        ProcessTagContent(originalRefrence, ref taggedPositions, e3, e3.Value, ref outReferece, "collab");
                                                         break;
                                                     case "name":
                                                     case "anonymous":
                                                     case "etal":
                                                     case "ellipsis":
-                                                        Citation(e3, e3.Name.LocalName, ref outReferece, originalRefrence, ref versePositions);
+                                                        Citation(e3, e3.Name.LocalName, ref outReferece, originalRefrence, ref taggedPositions);
                                                         break;
                                                 }
                                             }
@@ -468,7 +458,7 @@ namespace Word2XML
                                                             {
                                                                 if (Regex.IsMatch(child.Name.LocalName, @"^(surname)$"))
                                                                 {
-                                                                    ProcessTagContent(originalRefrence, ref versePositions, e3, e3.Value, ref outReferece, type);
+                                                                    ProcessTagContent(originalRefrence, ref taggedPositions, e3, e3.Value, ref outReferece, type);
                                                                     break;
                                                                 }
                                                             }
@@ -483,7 +473,7 @@ namespace Word2XML
                                                             case "collab":
                                                             case "groupName":
                                                             case "institution":
-                                                                ProcessTagContent(originalRefrence, ref versePositions, e3, e3.Value, ref outReferece, "collab");
+                                                                ProcessTagContent(originalRefrence, ref taggedPositions, e3, e3.Value, ref outReferece, "collab");
                                                                 break;
                                                             case "name":
                                                             case "anonymous":
@@ -491,7 +481,7 @@ namespace Word2XML
                                                             case "editor":
                                                             case "etal":
                                                             case "ellipsis":
-                                                                Citation(e3, type, ref outReferece, originalRefrence, ref versePositions);
+                                                                Citation(e3, type, ref outReferece, originalRefrence, ref taggedPositions);
                                                                 break;
                                                         }
                                                     }
@@ -512,14 +502,14 @@ namespace Word2XML
                                         var m0 = Regex.Match(outReferece, string.Format(@"^\s*(\({0}\)|\[{0}\]|{0}\.)", regValue));
                                         if (m0.Success)
                                         {
-                                            ProcessTagContent(originalRefrence, ref versePositions, e1, m0.Groups[1].Value, ref outReferece, e1.Name.LocalName);
+                                            ProcessTagContent(originalRefrence, ref taggedPositions, e1, m0.Groups[1].Value, ref outReferece, e1.Name.LocalName);
                                             break;
                                         }
-                                        ProcessTagContent(originalRefrence, ref versePositions, e1, e1.Value, ref outReferece, e1.Name.LocalName);
+                                        ProcessTagContent(originalRefrence, ref taggedPositions, e1, e1.Value, ref outReferece, e1.Name.LocalName);
                                     }
                                     break;
                                 default:
-                                    ProcessTagContent(originalRefrence, ref versePositions, e1, e1.Value, ref outReferece, e1.Name.LocalName);
+                                    ProcessTagContent(originalRefrence, ref taggedPositions, e1, e1.Value, ref outReferece, e1.Name.LocalName);
                                     break;
                             }
                         }
